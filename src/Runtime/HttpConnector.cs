@@ -23,9 +23,8 @@ public readonly struct HttpConnector(Uri uri) : IRpcConnector
 
 	public async Task<Stream> Connect()
 	{
-		var client = new TcpClient();
-		await client.ConnectAsync(Uri.Host, Uri.Port);
-		var stream = (Stream)client.GetStream();
+		await TcpClient.ConnectAsync(Uri.Host, Uri.Port);
+		var stream = (Stream)TcpClient.GetStream();
 
 		if (Uri.Scheme == Uri.UriSchemeHttps)
 		{
@@ -36,8 +35,8 @@ public readonly struct HttpConnector(Uri uri) : IRpcConnector
 
 		await stream.WriteAsync(HttpConnectorProtocol.GetClientRequestForUri(Uri));
 
-		// The whole response header must fit in 1024 bytes, and bytes read past the blank line are
-		// not kept for the RPC stream.
+		// The whole response header must fit in 1024 bytes, and it is read one byte at a time so
+		// that nothing past the blank line is taken from the RPC stream.
 		var buffer = new byte[1024];
 		int offset = 0;
 		string header = null;
@@ -46,7 +45,7 @@ public readonly struct HttpConnector(Uri uri) : IRpcConnector
 		{
 			var left = buffer.Length - offset;
 			if (left <= 0) throw new Exception($"no valid response for http rpc connector with {buffer.Length} buffer {header}");
-			var read = await stream.ReadAsync(buffer, offset, left);
+			var read = await stream.ReadAsync(buffer, offset, 1);
 			if (read < 1) throw new Exception($"cannot read response header for rpc connector offset {offset}");
 			offset += read;
 			header = Encoding.ASCII.GetString(buffer, 0, offset);
