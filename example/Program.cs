@@ -25,7 +25,7 @@ _ = Task.Run(async () =>
 	var one = new byte[1];
 	while (!request.ToString().EndsWith(HttpConnectorProtocol.EndOfHeader) && await stream.ReadAsync(one) == 1) request.Append((char)one[0]);
 	await HttpConnector.SendSimpleServerResponse(stream);
-	var server = Endpoint.Create(stream, typeof(Greeter).Assembly);
+	var server = Endpoint.Create(stream, typeof(IGreeter).Assembly);
 	server.AddLocalRpcTarget<IGreeter>(new Greeter());
 	server.StartListening();
 });
@@ -52,7 +52,7 @@ public class GreeterClient : RpcClient
 
 	public override bool EndpointsAttached => Greeter != null;
 
-	protected override Task<Endpoint> CreateEndpointAsync(Stream stream) => Task.FromResult(Endpoint.Create(stream, typeof(Greeter).Assembly));
+	protected override Task<Endpoint> CreateEndpointAsync(Stream stream) => Task.FromResult(Endpoint.Create(stream, typeof(IGreeter).Assembly));
 
 	protected override Task<Action?> OnConnectAsync(Endpoint rpc)
 	{
