@@ -63,7 +63,7 @@ public class Endpoint : IDisposable
 
 	private static void CheckUniqueMethods(Dictionary<string, MethodInfo> methodDict, Type type)
 	{
-		foreach (var group in type.GetMethods().GroupBy(m => m.Name))
+		foreach (var group in type.GetMethods().Where(m => m.DeclaringType != typeof(object)).GroupBy(m => m.Name))
 		{
 			var name = group.Key;
 			// Both a duplicate across types and a repeat Attach or AddLocalRpcTarget of the same

@@ -106,6 +106,11 @@ public class RpcTests
 
 		endpoint.AddLocalRpcTarget<IShout>(new Shout());
 		Assert.Throws<Exception>(() => endpoint.AddLocalRpcTarget<IShout>(new Shout()));
+
+		// Two class types share only what object declares, which is not served.
+		using var classes = Create(new MemoryStream());
+		classes.AddLocalRpcTarget(new Echo());
+		classes.AddLocalRpcTarget(new Point());
 	}
 
 	[Fact]
