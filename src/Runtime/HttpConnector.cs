@@ -43,14 +43,12 @@ public readonly struct HttpConnector(Uri uri) : IRpcConnector
 
 		while (true)
 		{
-			var left = buffer.Length - offset;
-			if (left <= 0) throw new Exception($"no valid response for http rpc connector with {buffer.Length} buffer {header}");
+			if (offset >= buffer.Length) throw new Exception($"no valid response for http rpc connector with {buffer.Length} buffer {header}");
 			var read = await stream.ReadAsync(buffer, offset, 1);
 			if (read < 1) throw new Exception($"cannot read response header for rpc connector offset {offset}");
 			offset += read;
 			header = Encoding.ASCII.GetString(buffer, 0, offset);
-			// The header is re-decoded from the start on each read, and a header that is split
-			// across reads is only detected once it ends with CRLFCRLF.
+			// The header is re-decoded from the start on each read.
 			if (header.EndsWith(HttpConnectorProtocol.EndOfHeader))
 			{
 				// Any status other than 101 is only traced and the stream is still returned, so
